@@ -40,13 +40,15 @@ internal partial class Module1
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void delete(void* ptr);
 
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe void LockNullLock(DRADELIX.TOOLS.null_lock* lockObject);
+	internal static unsafe void LockNullLock(DRADELIX.TOOLS.null_lock* lockObject)
+	{
+	}
 
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe void UnlockNullLock(DRADELIX.TOOLS.null_lock* lockObject);
+	internal static unsafe void UnlockNullLock(DRADELIX.TOOLS.null_lock* lockObject)
+	{
+	}
 
 	internal static long abs(long value)
 	{
