@@ -12,31 +12,31 @@ internal partial class Module1
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern int WSACleanup();
 
-	[DllImport("MSVCR100D.dll", EntryPoint = "memset", CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("MSVCR100.dll", EntryPoint = "memset", CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void* memset(void* dest, int value, ulong count);
 
-	[DllImport("MSVCR100D.dll", EntryPoint = "memcpy", CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("MSVCR100.dll", EntryPoint = "memcpy", CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void* memcpy(void* dest, void* src, ulong count);
 
-	[DllImport("MSVCR100D.dll", EntryPoint = "strlen", CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("MSVCR100.dll", EntryPoint = "strlen", CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe ulong strlen(sbyte* str);
 
-	[DllImport("MSVCR100D.dll", EntryPoint = "_access", CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("MSVCR100.dll", EntryPoint = "_access", CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe int _access(sbyte* path, int mode);
 
-	[DllImport("MSVCR100D.dll", EntryPoint = "llabs", CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("MSVCR100.dll", EntryPoint = "llabs", CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern long llabs(long value);
 
-	[DllImport("MSVCR100D.dll", EntryPoint = "log", CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("MSVCR100.dll", EntryPoint = "log", CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern double log(double value);
 
-	[DllImport("MSVCR100D.dll", EntryPoint = "??3@YAXPEAX@Z", CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("MSVCR100.dll", EntryPoint = "??3@YAXPEAX@Z", CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void delete(void* ptr);
 

@@ -1,4 +1,4 @@
-/* Stand-in for Windows' KERNEL32.dll, WS2_32.dll and MSVCR100D.dll on Linux. */
+/* Stand-in for Windows' KERNEL32.dll, WS2_32.dll and MSVCR100.dll on Linux. */
 #include <stdlib.h>
 #include <unistd.h>
 
