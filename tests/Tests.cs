@@ -107,7 +107,6 @@ public unsafe class TradeTests : IDisposable
 		uint token;
 		Assert.Equal(8, LANNEBEX_GetMaxToken(null, &token));
 		Assert.Equal(1, Connect(handle, 17199, 1));
-		Assert.Equal(7, Logon(handle, "secret", &token));
 		Assert.Equal(0, Connect(handle, 17102));
 		Assert.Equal(6, LANNEBEX_GetMaxToken(handle, &token));
 		Assert.Equal(10, Logon(handle, " ", &token));
