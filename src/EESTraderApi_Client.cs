@@ -9,9 +9,12 @@ using TradeQueue = System.Collections.Concurrent.BlockingCollection<(int, byte[]
 
 internal partial class Module1
 {
+	[DllImport("MSVCR100.dll", CallingConvention = CallingConvention.Cdecl)]
+	internal static extern unsafe void* calloc(ulong count, ulong size);
+
 	internal static unsafe void* LANNEBEX_CreateTrade(void* user_param)
 	{
-		CTradeClient* client = (CTradeClient*)NativeMemory.AllocZeroed((nuint)sizeof(CTradeClient));
+		CTradeClient* client = (CTradeClient*)calloc(1ul, (ulong)sizeof(CTradeClient));
 		client->user_param = user_param;
 		client->trade.client.callback = &CacheClientSocketCallback;
 		client->trade.client.para = &client->trade;
@@ -127,7 +130,7 @@ internal partial class Module1
 					continue;
 				}
 			}
-			catch (Exception)
+			catch
 			{
 			}
 			if (p->closing)
@@ -441,7 +444,7 @@ internal partial class Module1
 			((Socket)HandleTarget(p->socket)).Send(frame);
 			return true;
 		}
-		catch (Exception)
+		catch
 		{
 			return false;
 		}
