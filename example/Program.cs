@@ -17,16 +17,6 @@ unsafe
 		result = LANNEBEX_GetMaxToken(handle, &token);
 	}
 	Console.WriteLine($"GetMaxToken {result}, token {token}, user param {(long)LANNEBEX_GetUserParam(handle)}, ChangeFCParam(1, 1) {LANNEBEX_ChangeFCParam(handle, 1u, 1u)}");
-	long* timestamps = stackalloc long[16];
-	int count = 16;
-	LANNEBEX_GetTimestamps(handle, timestamps, &count);
-	for (int i = 0; i < count; i = i + 1)
-	{
-		tm time;
-		uint ns;
-		ConvertTimestamp(null, (ulong)timestamps[i], &time, &ns);
-		Console.WriteLine($"received {time.tm_hour:00}:{time.tm_min:00}:{time.tm_sec:00}.{ns:000000000} UTC");
-	}
 	Console.WriteLine($"DisConnServer {LANNEBEX_DisConnServer(handle)}, DestroyTrade {LANNEBEX_DestroyTrade(handle)}");
 
 	sbyte* Ansi(string text)
