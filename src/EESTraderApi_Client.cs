@@ -9,8 +9,11 @@ using TradeQueue = System.Collections.Concurrent.BlockingCollection<(int, byte[]
 
 internal partial class Module1
 {
-	[DllImport("MSVCR100.dll", CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("MSVCR100.dll", EntryPoint = "calloc", CallingConvention = CallingConvention.Cdecl)]
 	internal static extern unsafe void* calloc(ulong count, ulong size);
+
+	[DllImport("WS2_32.dll", EntryPoint = "WSAStartup")]
+	internal static extern unsafe int WSAStartup(ushort version, void* data);
 
 	internal static unsafe void* LANNEBEX_CreateTrade(void* user_param)
 	{
@@ -52,6 +55,8 @@ internal partial class Module1
 			FreeHandle(&p->trade.client.socket);
 			return false;
 		}
+		byte* data = stackalloc byte[408];
+		WSAStartup(0x0202, data);
 		ecr = ecr + 1;
 		if (p->async_mode)
 		{

@@ -3,6 +3,7 @@
 #include <unistd.h>
 
 void Sleep(unsigned ms) { usleep(ms * 1000u); }
+int WSAStartup(unsigned short version, void *data) { return 0; }
 int WSACleanup(void) { return 0; }
 int _access(const char *path, int mode) { return access(path, mode); }
 void operator_delete(void *p) __asm__("\"??3AIAXPEAXAJ\"");
