@@ -9,10 +9,10 @@ using TradeQueue = System.Collections.Concurrent.BlockingCollection<(int, byte[]
 
 internal partial class Module1
 {
-	[DllImport("MSVCR100.dll", EntryPoint = "calloc", CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("MSVCR100.dll", CallingConvention = CallingConvention.Cdecl)]
 	internal static extern unsafe void* calloc(ulong count, ulong size);
 
-	[DllImport("WS2_32.dll", EntryPoint = "WSAStartup")]
+	[DllImport("WS2_32.dll")]
 	internal static extern unsafe int WSAStartup(ushort version, void* data);
 
 	internal static unsafe void* LANNEBEX_CreateTrade(void* user_param)
@@ -218,6 +218,10 @@ internal partial class Module1
 
 	internal static unsafe void fpe(CTradeClient* p)
 	{
+		if (p->trade.client.socket != 0)
+		{
+			ReleaseWinsock();
+		}
 		FreeHandle(&p->trade.client.socket);
 		FreeHandle(&p->thread);
 		FreeHandle(&p->queue);
@@ -225,7 +229,6 @@ internal partial class Module1
 		p->connected = false;
 		p->logged_on = false;
 		WriteTradeLog(p, "disconnected");
-		ReleaseWinsock();
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]

@@ -108,6 +108,7 @@ public unsafe class TradeTests : IDisposable
 		Assert.Equal(8, LANNEBEX_GetMaxToken(null, &token));
 		Assert.Equal(1, Connect(handle, 17199, 1));
 		Assert.Equal(0, Connect(handle, 17102));
+		Assert.Equal((0, 1), (LANNEBEX_DisConnServer(LANNEBEX_CreateTrade(null)), ecr));
 		Assert.Equal(6, LANNEBEX_GetMaxToken(handle, &token));
 		Assert.Equal(10, Logon(handle, " ", &token));
 		Assert.Equal(6, Logon(handle, "wrong", &token));
