@@ -1,3 +1,5 @@
+using CLIENT_SCKT_ONLY;
+using DRADELIX.TOOLS;
 using System;
 using System.IO;
 using System.Net.Sockets;
@@ -13,7 +15,7 @@ internal partial class Module1
 	internal static extern unsafe void* calloc(ulong count, ulong size);
 
 	[DllImport("WS2_32.dll")]
-	internal static extern unsafe int WSAStartup(ushort version, void* data);
+	internal static extern int WSAStartup(ushort version, byte[] data);
 
 	internal static unsafe void* LANNEBEX_CreateTrade(void* user_param)
 	{
@@ -55,8 +57,7 @@ internal partial class Module1
 			FreeHandle(&p->trade.client.socket);
 			return false;
 		}
-		byte* data = stackalloc byte[408];
-		WSAStartup(0x0202, data);
+		WSAStartup(0x0202, new byte[408]);
 		ecr = ecr + 1;
 		if (p->async_mode)
 		{
@@ -98,7 +99,7 @@ internal partial class Module1
 	internal static unsafe void fpb(CTradeClient* p)
 	{
 		byte[] head = new byte[12];
-		CLIENT_SCKT_ONLY.sckt_param param;
+		sckt_param param;
 		while (!p->closing)
 		{
 			if (!p->connected)
@@ -148,7 +149,7 @@ internal partial class Module1
 		}
 	}
 
-	internal static unsafe void fou(CTradeClient* p, CLIENT_SCKT_ONLY.sckt_param* @out)
+	internal static unsafe void fou(CTradeClient* p, sckt_param* @out)
 	{
 		p->timestamps[p->timestamp_count % 16] = (DateTime.UtcNow - DateTime.UnixEpoch).Ticks * 100L;
 		p->timestamp_count = p->timestamp_count + 1;
@@ -367,7 +368,7 @@ internal partial class Module1
 		p->report = *report;
 	}
 
-	internal static unsafe DRADELIX.TOOLS.kx.iterator* fel(DRADELIX.TOOLS.kx.iterator* it, DRADELIX.TOOLS.kx* table, DRADELIX.TOOLS.kx.node* node, ulong bucket)
+	internal static unsafe kx.iterator* fel(kx.iterator* it, kx* table, kx.node* node, ulong bucket)
 	{
 		for (; node == null && bucket < table->size; bucket = bucket + 1ul)
 		{
@@ -377,16 +378,16 @@ internal partial class Module1
 		return it;
 	}
 
-	internal static unsafe void feh(DRADELIX.TOOLS.kx* p, ulong size)
+	internal static unsafe void feh(kx* p, ulong size)
 	{
-		DRADELIX.TOOLS.lk guard;
+		lk guard;
 		InitLockGuard(&guard, &p->mutex);
-		DRADELIX.TOOLS.kx.node** buckets = (DRADELIX.TOOLS.kx.node**)NativeMemory.AllocZeroed((nuint)(size * (ulong)sizeof(void*)));
+		kx.node** buckets = (kx.node**)NativeMemory.AllocZeroed((nuint)(size * (ulong)sizeof(void*)));
 		for (ulong i = 0ul; i < p->size; i = i + 1ul)
 		{
 			while (p->buckets[i] != null)
 			{
-				DRADELIX.TOOLS.kx.node* node = p->buckets[i];
+				kx.node* node = p->buckets[i];
 				p->buckets[i] = node->next;
 				ulong hash = (uint)new string(node->key).GetHashCode() % size;
 				node->next = buckets[hash];
@@ -431,13 +432,13 @@ internal partial class Module1
 		*nanoSsec = (uint)(timeStamp % 1000000000ul);
 	}
 
-	internal static unsafe int flv(CLIENT_SCKT_ONLY.sckt_cache_client* p, CLIENT_SCKT_ONLY.sckt_param* @out)
+	internal static unsafe int flv(sckt_cache_client* p, sckt_param* @out)
 	{
 		return p->callback(@out, p->para);
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static unsafe bool fue(CLIENT_SCKT_ONLY.sckt_client* p, int type, int flag, sbyte* data, uint len)
+	internal static unsafe bool fue(sckt_client* p, int type, int flag, sbyte* data, uint len)
 	{
 		byte[] frame = new byte[12u + len];
 		fixed (byte* f = frame)
