@@ -1,4 +1,3 @@
-using System;
 using System.Runtime.InteropServices;
 using static Module1;
 

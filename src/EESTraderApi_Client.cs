@@ -1,12 +1,9 @@
 using CLIENT_SCKT_ONLY;
 using DRADELIX.TOOLS;
-using System;
-using System.IO;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Runtime.Intrinsics.X86;
 using System.Text;
-using System.Threading;
 using TradeQueue = System.Collections.Concurrent.BlockingCollection<(int, byte[])>;
 
 internal partial class Module1
