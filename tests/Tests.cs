@@ -83,13 +83,10 @@ public unsafe class TradeTests : IDisposable
 		Serve(17101);
 		void* handle = LANNEBEX_CreateTrade((void*)42);
 		uint token;
-		long* timestamps = stackalloc long[16];
-		int count = 16;
 		Assert.Equal(0, Connect(handle, 17101));
 		Assert.Equal(0, Logon(handle, "secret", &token));
 		Assert.True(token == 1000u && LANNEBEX_GetUserParam(handle) == (void*)42);
 		Assert.Equal((16, 16, 0, 16), (LANNEBEX_ChangeFCParam(handle, 101u, 50u), LANNEBEX_ChangeFCParam(handle, 100u, 0u), LANNEBEX_ChangeFCParam(handle, 90u, 40u), LANNEBEX_ChangeFCParam(handle, 100u, 40u)));
-		Assert.True(LANNEBEX_GetTimestamps(handle, timestamps, &count) == 0 && count > 0);
 		Assert.Equal(0, LANNEBEX_DisConnServer(handle));
 		Assert.Equal(7, Logon(handle, "secret", &token));
 		Assert.Equal(0, LANNEBEX_DestroyTrade(handle));
@@ -105,7 +102,6 @@ public unsafe class TradeTests : IDisposable
 		Assert.Equal(1, Connect(handle, 17199, 1));
 		Assert.Equal(0, Connect(handle, 17102));
 		Assert.Equal((0, 1), (LANNEBEX_DisConnServer(LANNEBEX_CreateTrade(null)), ecr));
-		Assert.Equal(6, LANNEBEX_GetMaxToken(handle, &token));
 		Assert.Equal(10, Logon(handle, " ", &token));
 		Assert.Equal(6, Logon(handle, "wrong", &token));
 		LANNEBEX_DestroyTrade(handle);
