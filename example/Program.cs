@@ -3,7 +3,7 @@ using static Module1;
 
 unsafe
 {
-	void* handle = LANNEBEX_CreateTrade((void*)42);
+	void* handle = LANNEBEX_CreateTrade(null);
 	EES_TradeSvrInfo server;
 	copy_api_str(server.m_remoteTradeIp, 16ul, Ansi(args[0]));
 	server.m_remoteTradeTCPPort = ushort.Parse(args[1]);
@@ -15,7 +15,7 @@ unsafe
 		sleep_milliseconds(100);
 		result = LANNEBEX_GetMaxToken(handle, &token);
 	}
-	Console.WriteLine($"GetMaxToken {result}, token {token}, user param {(long)LANNEBEX_GetUserParam(handle)}, ChangeFCParam(1, 1) {LANNEBEX_ChangeFCParam(handle, 1u, 1u)}");
+	Console.WriteLine($"GetMaxToken {result}, token {token}");
 	Console.WriteLine($"DisConnServer {LANNEBEX_DisConnServer(handle)}, DestroyTrade {LANNEBEX_DestroyTrade(handle)}");
 
 	sbyte* Ansi(string text)
