@@ -1,3 +1,4 @@
+using DRADELIX.TOOLS;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using Xunit;
@@ -24,8 +25,8 @@ public unsafe class HelperTests
 	[Fact]
 	public void HashTableAndIdChecks()
 	{
-		DRADELIX.TOOLS.kx table = default;
-		DRADELIX.TOOLS.kx.iterator it;
+		kx table = default;
+		kx.iterator it;
 		Assert.True(ReserveHashSize(&table, 5ul) && table.size == 8ul);
 		Assert.True(GetHashBegin(&table, &it)->current == null);
 		Assert.Equal((true, false, 5ul), (IsKeyLengthValid(null, TradeTests.Ansi(new string('k', 128))), IsKeyLengthValid(null, TradeTests.Ansi(new string('k', 129))), HashLongKey(null, -5L)));
