@@ -132,8 +132,8 @@ internal partial class Module1
 
 	internal static unsafe void InitCpuId(CCPUID* p)
 	{
-		enw(p);
-		enx(p);
+		ClearCpuId(p);
+		ReadCpuVendor(p);
 	}
 
 	internal static unsafe int BuildSystemInfo(sbyte* ip1, sbyte* ip2, sbyte* buffer, int len, system_raw_info* raw_info, int b_use_test_key)
@@ -161,7 +161,7 @@ internal partial class Module1
 
 	internal static unsafe void OnTcpClientEvent(void* client)
 	{
-		fdi((tcp_client*)client);
+		ReceiveReport((tcp_client*)client);
 	}
 
 	internal static unsafe void OnTcpClientIgnoredEvent(void* client)
@@ -170,12 +170,12 @@ internal partial class Module1
 
 	internal static unsafe void OnTcpClientReport(void* client, collect_info_msg_report* report)
 	{
-		fdj((tcp_client*)client, report);
+		KeepReport((tcp_client*)client, report);
 	}
 
 	internal static unsafe DRADELIX.TOOLS.kx.iterator* GetHashBegin(DRADELIX.TOOLS.kx* p, DRADELIX.TOOLS.kx.iterator* it)
 	{
-		fel(it, p, null, 0ul);
+		InitIterator(it, p, null, 0ul);
 		return it;
 	}
 
@@ -194,7 +194,7 @@ internal partial class Module1
 			size = size * 2ul;
 			exponent = exponent - 1;
 		}
-		feh(p, size);
+		Rehash(p, size);
 		return true;
 	}
 
@@ -245,7 +245,7 @@ internal partial class Module1
 
 	internal static unsafe int StreamSocketCallback(socket_param* @out, void* para)
 	{
-		return fgz((tcp_client_stream*)para, @out);
+		return DispatchStream((tcp_client_stream*)para, @out);
 	}
 
 	internal static unsafe void OnStreamReceived(tcp_client_stream* p, sbyte* msg, int msg_len)
@@ -262,7 +262,7 @@ internal partial class Module1
 
 	internal static unsafe void ConvertTimestamp(EESTradeImpl* p, ulong timeStamp, tm* tmResult, uint* nanoSsec)
 	{
-		elg(timeStamp, tmResult, nanoSsec);
+		TimestampToTm(timeStamp, tmResult, nanoSsec);
 	}
 
 	internal static unsafe void SetCacheClientWaitTime(CLIENT_SCKT_ONLY.sckt_cache_client* p, int max_wait_time)
@@ -272,7 +272,7 @@ internal partial class Module1
 
 	internal static unsafe int CacheClientSocketCallback(CLIENT_SCKT_ONLY.sckt_param* @out, void* para)
 	{
-		return flv((CLIENT_SCKT_ONLY.sckt_cache_client*)para, @out);
+		return ForwardToOwner((CLIENT_SCKT_ONLY.sckt_cache_client*)para, @out);
 	}
 
 	internal static unsafe void SetClientWaitTime(CLIENT_SCKT_ONLY.sckt_client* p, int max_wait_time)
@@ -282,14 +282,14 @@ internal partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static unsafe bool SendEmptyMessage(CLIENT_SCKT_ONLY.sckt_client* p)
 	{
-		fue(p, 0, 0, null, 0u);
+		SendFrame(p, 0, 0, null, 0u);
 		return true;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static unsafe bool SendCloseMessage(CLIENT_SCKT_ONLY.sckt_client* p)
 	{
-		fue(p, 5, 0, null, 0u);
+		SendFrame(p, 5, 0, null, 0u);
 		return true;
 	}
 
@@ -328,7 +328,7 @@ internal partial class Module1
 
 	internal static unsafe void* DeleteTradeClient(CTradeClient* p, uint flags)
 	{
-		fol(p);
+		DestructTradeClient(p);
 		if ((flags & 1u) != 0u)
 		{
 			delete(p);
@@ -343,7 +343,7 @@ internal partial class Module1
 		{
 			return null;
 		}
-		return fpu(client);
+		return GetUserParam(client);
 	}
 
 	internal static unsafe void LANNEBEX_SetLogDir(void* handle, sbyte* log_dir)
@@ -351,7 +351,7 @@ internal partial class Module1
 		CTradeClient* client = (CTradeClient*)handle;
 		if (client != null)
 		{
-			fom(client, log_dir);
+			SetLogDir(client, log_dir);
 		}
 	}
 
@@ -362,7 +362,7 @@ internal partial class Module1
 		{
 			return 8;
 		}
-		fox(client, autoConnect);
+		SetAutoReconnect(client, autoConnect);
 		return 0;
 	}
 
@@ -373,7 +373,7 @@ internal partial class Module1
 		{
 			return 8;
 		}
-		foy(client, trade_wait_time);
+		SetMaxWaitTime(client, trade_wait_time);
 		return 0;
 	}
 
@@ -384,7 +384,7 @@ internal partial class Module1
 		{
 			return 8;
 		}
-		fow(client, timestamps, count);
+		GetTimestamps(client, timestamps, count);
 		return 0;
 	}
 
@@ -395,7 +395,7 @@ internal partial class Module1
 		{
 			return 8;
 		}
-		if (!fpg(client, param, mix_protocol))
+		if (!ConnServer(client, param, mix_protocol))
 		{
 			return 1;
 		}
@@ -409,9 +409,9 @@ internal partial class Module1
 		{
 			return 8;
 		}
-		foz(client);
-		fov(client);
-		fpe(client);
+		SendClose(client);
+		StopThreads(client);
+		FreeHandles(client);
 		return 0;
 	}
 
@@ -422,16 +422,16 @@ internal partial class Module1
 		{
 			return 8;
 		}
-		if (!fpq(client))
+		if (!IsConnected(client))
 		{
 			return 7;
 		}
-		int result = fpf(client, prod_info, mac_addr, user_id, user_pwd);
+		int result = CheckLogon(client, prod_info, mac_addr, user_id, user_pwd);
 		if (result != 0)
 		{
 			return result;
 		}
-		if (!fph(client, user_id, user_pwd, prod_info, mac_addr))
+		if (!SendLogon(client, user_id, user_pwd, prod_info, mac_addr))
 		{
 			return 4;
 		}
@@ -445,15 +445,15 @@ internal partial class Module1
 		{
 			return 8;
 		}
-		if (!fpq(client))
+		if (!IsConnected(client))
 		{
 			return 7;
 		}
-		if (!fpr(client))
+		if (!IsLoggedOn(client))
 		{
 			return 6;
 		}
-		*p_token = (uint)fqq(client);
+		*p_token = (uint)GetMaxToken(client);
 		return 0;
 	}
 
@@ -464,7 +464,7 @@ internal partial class Module1
 		{
 			return 8;
 		}
-		fpi(client, bOn);
+		SetLoggerSwitch(client, bOn);
 		return 0;
 	}
 
@@ -475,7 +475,7 @@ internal partial class Module1
 		{
 			return 8;
 		}
-		fpj(client);
+		LoggerFlush(client);
 		return 0;
 	}
 
@@ -486,7 +486,7 @@ internal partial class Module1
 		{
 			return 8;
 		}
-		fpk(client);
+		SetAsyncReceiveMode(client);
 		return 0;
 	}
 
@@ -496,7 +496,7 @@ internal partial class Module1
 		{
 			return 8;
 		}
-		if (fpv((CTradeClient*)handle, OrderCount, CancelCount))
+		if (ChangeFCParam((CTradeClient*)handle, OrderCount, CancelCount))
 		{
 			return 0;
 		}
@@ -507,7 +507,7 @@ internal partial class Module1
 	{
 		if (handle != null)
 		{
-			fsh((CTradeClient*)handle, newUserId);
+			SetUserId((CTradeClient*)handle, newUserId);
 		}
 	}
 
@@ -516,7 +516,7 @@ internal partial class Module1
 		CTradeClient* client = (CTradeClient*)para;
 		if (client != null)
 		{
-			fos(client, @out);
+			OnSocketMessage(client, @out);
 		}
 		return -1;
 	}
@@ -526,20 +526,20 @@ internal partial class Module1
 		CTradeClient* client = (CTradeClient*)para;
 		if (client != null)
 		{
-			fou(client, @out);
+			OnScktMessage(client, @out);
 		}
 		return -1;
 	}
 
 	internal static unsafe uint TradeThreadProc(void* self)
 	{
-		fpb((CTradeClient*)self);
+		ReceiveLoop((CTradeClient*)self);
 		return 0u;
 	}
 
 	internal static unsafe uint TradeSecondThreadProc(void* self)
 	{
-		fpo((CTradeClient*)self);
+		HandleQueue((CTradeClient*)self);
 		return 0u;
 	}
 

@@ -26,24 +26,24 @@ internal partial class Module1
 		return client;
 	}
 
-	internal static unsafe void fol(CTradeClient* p)
+	internal static unsafe void DestructTradeClient(CTradeClient* p)
 	{
 		if (p->trade.client.socket != 0)
 		{
-			foz(p);
-			fov(p);
-			fpe(p);
+			SendClose(p);
+			StopThreads(p);
+			FreeHandles(p);
 		}
 		FreeHandle(&p->log.writer);
 	}
 
-	internal static unsafe void* fpu(CTradeClient* p)
+	internal static unsafe void* GetUserParam(CTradeClient* p)
 	{
 		return p->user_param;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static unsafe bool fpg(CTradeClient* p, EES_TradeSvrInfo* param, bool mix_protocol)
+	internal static unsafe bool ConnServer(CTradeClient* p, EES_TradeSvrInfo* param, bool mix_protocol)
 	{
 		copy_api_str(p->ip, 16ul, param->m_remoteTradeIp);
 		p->port = param->m_remoteTradeTCPPort;
@@ -93,7 +93,7 @@ internal partial class Module1
 		return true;
 	}
 
-	internal static unsafe void fpb(CTradeClient* p)
+	internal static unsafe void ReceiveLoop(CTradeClient* p)
 	{
 		byte[] head = new byte[12];
 		sckt_param param;
@@ -146,7 +146,7 @@ internal partial class Module1
 		}
 	}
 
-	internal static unsafe void fou(CTradeClient* p, sckt_param* @out)
+	internal static unsafe void OnScktMessage(CTradeClient* p, sckt_param* @out)
 	{
 		p->timestamps[p->timestamp_count % 16] = (DateTime.UtcNow - DateTime.UnixEpoch).Ticks * 100L;
 		p->timestamp_count = p->timestamp_count + 1;
@@ -160,12 +160,12 @@ internal partial class Module1
 		}
 	}
 
-	internal static unsafe void fos(CTradeClient* p, socket_param* @out)
+	internal static unsafe void OnSocketMessage(CTradeClient* p, socket_param* @out)
 	{
 		HandleTradeMessage(p, @out->type, @out->data);
 	}
 
-	internal static unsafe void fpo(CTradeClient* p)
+	internal static unsafe void HandleQueue(CTradeClient* p)
 	{
 		foreach ((int type, byte[] body) in ((TradeQueue)HandleTarget(p->queue)).GetConsumingEnumerable())
 		{
@@ -197,7 +197,7 @@ internal partial class Module1
 		}
 	}
 
-	internal static unsafe void foz(CTradeClient* p)
+	internal static unsafe void SendClose(CTradeClient* p)
 	{
 		if (p->connected)
 		{
@@ -205,7 +205,7 @@ internal partial class Module1
 		}
 	}
 
-	internal static unsafe void fov(CTradeClient* p)
+	internal static unsafe void StopThreads(CTradeClient* p)
 	{
 		p->closing = true;
 		(HandleTarget(p->trade.client.socket) as Socket)?.Close();
@@ -214,7 +214,7 @@ internal partial class Module1
 		(HandleTarget(p->second_thread) as Thread)?.Join();
 	}
 
-	internal static unsafe void fpe(CTradeClient* p)
+	internal static unsafe void FreeHandles(CTradeClient* p)
 	{
 		if (p->trade.client.socket != 0)
 		{
@@ -230,40 +230,40 @@ internal partial class Module1
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static unsafe bool fpq(CTradeClient* p)
+	internal static unsafe bool IsConnected(CTradeClient* p)
 	{
 		return p->connected;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static unsafe bool fpr(CTradeClient* p)
+	internal static unsafe bool IsLoggedOn(CTradeClient* p)
 	{
 		return p->logged_on;
 	}
 
-	internal static unsafe long fqq(CTradeClient* p)
+	internal static unsafe long GetMaxToken(CTradeClient* p)
 	{
 		return p->max_token;
 	}
 
-	internal static unsafe int fpf(CTradeClient* p, sbyte* prod_info, sbyte* mac_addr, sbyte* user_id, sbyte* user_pwd)
+	internal static unsafe int CheckLogon(CTradeClient* p, sbyte* prod_info, sbyte* mac_addr, sbyte* user_id, sbyte* user_pwd)
 	{
 		return string.IsNullOrWhiteSpace(new string(user_pwd)) ? 10 : 0;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static unsafe bool fph(CTradeClient* p, sbyte* user_id, sbyte* user_pwd, sbyte* prod_info, sbyte* mac_addr)
+	internal static unsafe bool SendLogon(CTradeClient* p, sbyte* user_id, sbyte* user_pwd, sbyte* prod_info, sbyte* mac_addr)
 	{
 		byte[] body = Encoding.UTF8.GetBytes(string.Join('\0', new string(user_id), new string(user_pwd), new string(prod_info), new string(mac_addr), ""));
 		WriteTradeLog(p, "logon sent");
 		fixed (byte* data = body)
 		{
-			return fue(&p->trade.client, 1, 0, (sbyte*)data, (uint)body.Length);
+			return SendFrame(&p->trade.client, 1, 0, (sbyte*)data, (uint)body.Length);
 		}
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static unsafe bool fpv(CTradeClient* p, uint OrderCount, uint CancelCount)
+	internal static unsafe bool ChangeFCParam(CTradeClient* p, uint OrderCount, uint CancelCount)
 	{
 		if (OrderCount == 0u || CancelCount == 0u || OrderCount > p->order_count || CancelCount > p->cancel_count)
 		{
@@ -274,12 +274,12 @@ internal partial class Module1
 		return true;
 	}
 
-	internal static unsafe void fsh(CTradeClient* p, uint newUserId)
+	internal static unsafe void SetUserId(CTradeClient* p, uint newUserId)
 	{
 		p->user_id = newUserId;
 	}
 
-	internal static unsafe void fow(CTradeClient* p, long* timestamps, int* count)
+	internal static unsafe void GetTimestamps(CTradeClient* p, long* timestamps, int* count)
 	{
 		int kept = Math.Min(p->timestamp_count, 16);
 		int copied = Math.Min(kept, *count);
@@ -290,23 +290,23 @@ internal partial class Module1
 		*count = copied;
 	}
 
-	internal static unsafe void foy(CTradeClient* p, int trade_wait_time)
+	internal static unsafe void SetMaxWaitTime(CTradeClient* p, int trade_wait_time)
 	{
 		p->wait_time = trade_wait_time;
 		SetCacheClientWaitTime(&p->trade, trade_wait_time);
 	}
 
-	internal static unsafe void fox(CTradeClient* p, bool autoConnect)
+	internal static unsafe void SetAutoReconnect(CTradeClient* p, bool autoConnect)
 	{
 		p->auto_reconnect = autoConnect;
 	}
 
-	internal static unsafe void fpk(CTradeClient* p)
+	internal static unsafe void SetAsyncReceiveMode(CTradeClient* p)
 	{
 		p->async_mode = true;
 	}
 
-	internal static unsafe void fom(CTradeClient* p, sbyte* log_dir)
+	internal static unsafe void SetLogDir(CTradeClient* p, sbyte* log_dir)
 	{
 		if (dir_exists(log_dir))
 		{
@@ -314,12 +314,12 @@ internal partial class Module1
 		}
 	}
 
-	internal static unsafe void fpi(CTradeClient* p, bool bOn)
+	internal static unsafe void SetLoggerSwitch(CTradeClient* p, bool bOn)
 	{
 		p->log.on = bOn;
 	}
 
-	internal static unsafe void fpj(CTradeClient* p)
+	internal static unsafe void LoggerFlush(CTradeClient* p)
 	{
 		(HandleTarget(p->log.writer) as TextWriter)?.Flush();
 	}
@@ -339,12 +339,12 @@ internal partial class Module1
 
 	internal static int ecr;
 
-	internal static unsafe void enw(CCPUID* p)
+	internal static unsafe void ClearCpuId(CCPUID* p)
 	{
 		memset(p, 0, (ulong)sizeof(CCPUID));
 	}
 
-	internal static unsafe void enx(CCPUID* p)
+	internal static unsafe void ReadCpuVendor(CCPUID* p)
 	{
 		if (X86Base.IsSupported)
 		{
@@ -353,19 +353,19 @@ internal partial class Module1
 		}
 	}
 
-	internal static unsafe void fdi(tcp_client* p)
+	internal static unsafe void ReceiveReport(tcp_client* p)
 	{
 		collect_info_msg_report report;
 		new NetworkStream((Socket)HandleTarget(p->socket)).ReadExactly(new Span<byte>(&report, sizeof(collect_info_msg_report)));
 		OnTcpClientReport(p, &report);
 	}
 
-	internal static unsafe void fdj(tcp_client* p, collect_info_msg_report* report)
+	internal static unsafe void KeepReport(tcp_client* p, collect_info_msg_report* report)
 	{
 		p->report = *report;
 	}
 
-	internal static unsafe kx.iterator* fel(kx.iterator* it, kx* table, kx.node* node, ulong bucket)
+	internal static unsafe kx.iterator* InitIterator(kx.iterator* it, kx* table, kx.node* node, ulong bucket)
 	{
 		for (; node == null && bucket < table->size; bucket = bucket + 1ul)
 		{
@@ -375,7 +375,7 @@ internal partial class Module1
 		return it;
 	}
 
-	internal static unsafe void feh(kx* p, ulong size)
+	internal static unsafe void Rehash(kx* p, ulong size)
 	{
 		lk guard;
 		InitLockGuard(&guard, &p->mutex);
@@ -397,7 +397,7 @@ internal partial class Module1
 		DestroyLockGuard(&guard);
 	}
 
-	internal static unsafe int fgz(tcp_client_stream* p, socket_param* @out)
+	internal static unsafe int DispatchStream(tcp_client_stream* p, socket_param* @out)
 	{
 		if (@out->type == 0)
 		{
@@ -414,7 +414,7 @@ internal partial class Module1
 		return 0;
 	}
 
-	internal static unsafe void elg(ulong timeStamp, tm* tmResult, uint* nanoSsec)
+	internal static unsafe void TimestampToTm(ulong timeStamp, tm* tmResult, uint* nanoSsec)
 	{
 		DateTime time = DateTime.UnixEpoch.AddTicks((long)(timeStamp / 100ul));
 		tmResult->tm_sec = time.Second;
@@ -429,13 +429,13 @@ internal partial class Module1
 		*nanoSsec = (uint)(timeStamp % 1000000000ul);
 	}
 
-	internal static unsafe int flv(sckt_cache_client* p, sckt_param* @out)
+	internal static unsafe int ForwardToOwner(sckt_cache_client* p, sckt_param* @out)
 	{
 		return p->callback(@out, p->para);
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static unsafe bool fue(sckt_client* p, int type, int flag, sbyte* data, uint len)
+	internal static unsafe bool SendFrame(sckt_client* p, int type, int flag, sbyte* data, uint len)
 	{
 		byte[] frame = new byte[12u + len];
 		fixed (byte* f = frame)
